@@ -25,7 +25,7 @@ namespace FenviRix
         public delegate void WhenDeviceWatched(List<DeviceInformation> devices);
         public delegate void WhenReceiveData(byte[] data);
         public delegate void WhenDeviceIsConnected(bool isConnected);
-        private BluetoothDevice CurrentDevice { get; set; } = null;
+        private Windows.Devices.Bluetooth.BluetoothDevice CurrentDevice { get; set; } = null;
         private string currentDeviceMac = "";
         private string CurrentDeviceName = "";
         private string currentRemoteServiceName = "";
@@ -73,7 +73,7 @@ namespace FenviRix
         {
             string[] requestedProperties = { "System.Devices.Aep.DeviceAddress", "System.Devices.Aep.IsConnected" };
             deviceWatcher = DeviceInformation.CreateWatcher(
-                BluetoothDevice.GetDeviceSelectorFromPairingState(true),
+                Windows.Devices.Bluetooth.BluetoothDevice.GetDeviceSelectorFromPairingState(true),
                 requestedProperties,
                 DeviceInformationKind.AssociationEndpoint);
             Devices.Clear();
@@ -187,19 +187,18 @@ namespace FenviRix
             {
                 // The result is handled in a Completed callback, so the surrounding try only
                 // catches errors raised while starting the lookup, not errors inside the callback.
-                BluetoothDevice.FromIdAsync(deviceId).Completed = async (asyncInfo, asyncStatus) =>
+                Windows.Devices.Bluetooth.BluetoothDevice.FromIdAsync(deviceId).Completed = async (asyncInfo, asyncStatus) =>
                 {
                     if (asyncStatus == AsyncStatus.Completed)
                     {
-                        BluetoothDevice device = asyncInfo.GetResults();
+                        Windows.Devices.Bluetooth.BluetoothDevice device = asyncInfo.GetResults();
 
                         CurrentDevice = device;
                         CurrentDeviceName = CurrentDevice.Name;
                         RfcommDeviceServicesResult result2 = await CurrentDevice.GetRfcommServicesAsync(BluetoothCacheMode.Uncached);
 
-                        // The count check only guarantees index 0 exists; index 1 needs at least
-                        // two services.
-                        if (result2.Services.Count > 0)
+                        // The serial channel is the second service, so a bridge needs at least two.
+                        if (result2.Services.Count > 1)
                         {
                             chatService = result2.Services[1];
                             if(chatSocket == null)
@@ -263,10 +262,10 @@ namespace FenviRix
                         }
                         else
                         {
-                            //The specified device does not contain any SPP services.
+                            //The specified device does not contain the SPP service.
                             isConnecting = false;
                             currentDeviceMac = "";
-                            Log.Info("SPP: GetRfcommServicesAsync count = 0(" + CurrentDeviceName + ")");
+                            Log.Info("SPP: GetRfcommServicesAsync count = " + result2.Services.Count + "(" + CurrentDeviceName + ")");
 
                             if (whenDeviceIsConnected != null)
                             {
