@@ -173,9 +173,9 @@ namespace BluetoothStandIn
                     ReadMemory(head);
                     break;
                 default:
-                    // D scan mode, P access password, B bank, O offset, L length
+                    // D scan mode, P access password, B bank, O offset, L length; none may be empty
                     readerSettings[head] = parts.Length > 1 ? parts[1] : "";
-                    Send("=" + head + ",0000");
+                    Send("=" + head + (Setting(head) == "" ? ",E200" : ",0000"));
                     break;
             }
         }

@@ -170,15 +170,15 @@ namespace JaldeNor {
                 }
                 // set bank
                 if (asReaderProtocol.SendBank(bank) != AsPacket.ResultCode.ResultNoError) {
-                    return AsPacket.ResultCode.ResultSetAccessPasswordError;
+                    return AsPacket.ResultCode.ResultSendBankError;
                 }
                 // set offset
                 if (asReaderProtocol.SendOffset(offset) != AsPacket.ResultCode.ResultNoError) {
-                    return AsPacket.ResultCode.ResultSetAccessPasswordError;
+                    return AsPacket.ResultCode.ResultSendOffsetError;
                 }
                 // set length
                 if (asReaderProtocol.SendLength(length) != AsPacket.ResultCode.ResultNoError) {
-                    return AsPacket.ResultCode.ResultSetAccessPasswordError;
+                    return AsPacket.ResultCode.ResultSendLengthError;
                 }
                 return asReaderProtocol.Command(AsPacket.MemoryType.ReadMemory);
             } catch (Exception ex) {
