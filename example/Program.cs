@@ -24,7 +24,7 @@ namespace Example
             List<BluetoothDevice> devices = null;
             while (found.TryTake(out List<BluetoothDevice> latest, 1000))
             {
-                devices = new List<BluetoothDevice>(latest);
+                devices = latest;
             }
             manager.StopSearching();
             if (devices == null || devices.Count == 0)
