@@ -14,8 +14,7 @@ namespace Windows.Devices.Bluetooth
 {
     public enum BluetoothCacheMode
     {
-        Cached,
-        Uncached
+        Uncached = 1
     }
 
     public enum BluetoothConnectionStatus

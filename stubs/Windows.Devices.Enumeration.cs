@@ -16,9 +16,7 @@ namespace Windows.Devices.Enumeration
         Created,
         Started,
         EnumerationCompleted,
-        Stopping,
-        Stopped,
-        Aborted
+        Stopped = 4
     }
 
     public sealed class DeviceInformation

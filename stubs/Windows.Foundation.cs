@@ -7,10 +7,8 @@ namespace Windows.Foundation
 {
     public enum AsyncStatus
     {
-        Started,
-        Completed,
-        Canceled,
-        Error
+        Completed = 1,
+        Error = 3
     }
 
     public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
