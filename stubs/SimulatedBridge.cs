@@ -105,18 +105,13 @@ namespace BluetoothStandIn
 
         internal void Receive(byte[] data)
         {
-            List<string> lines = new List<string>();
-            lock (Commands)
+            string[] lines;
+            lock (State)
             {
-                received += Encoding.ASCII.GetString(data);
-                int end;
-                while ((end = received.IndexOf("\r\n", StringComparison.Ordinal)) >= 0)
-                {
-                    lines.Add(received.Substring(0, end));
-                    received = received.Substring(end + 2);
-                }
+                lines = (received + Encoding.ASCII.GetString(data)).Split(new[] { "\r\n" }, StringSplitOptions.None);
+                received = lines[lines.Length - 1];
             }
-            foreach (string line in lines)
+            foreach (string line in lines.Take(lines.Length - 1))
             {
                 if (line.StartsWith(">"))
                 {
