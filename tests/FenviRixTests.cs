@@ -81,6 +81,18 @@ namespace Tests
         }
 
         [Fact]
+        public void SppBridgeGoneBeforeConnectReportsNotConnectedAndCanConnectLater()
+        {
+            BluetoothDevice device = Find(Types.BluetoothType.BluetoothSPP, "DalreNor-S1");
+            StandIn.Remove("DalreNor-S1");
+            DalreNor.Connect(device);
+            Assert.False(Next(Connected));
+            StandIn.Add(Spp);
+            DalreNor.Connect(device);
+            Assert.True(Next(Connected));
+        }
+
+        [Fact]
         public void RebootNoticeReportsConnectedAgainAfterFourSeconds()
         {
             Connect(Types.BluetoothType.BluetoothSPP, "DalreNor-S1");

@@ -189,10 +189,10 @@ namespace FenviRix
                 // catches errors raised while starting the lookup, not errors inside the callback.
                 Windows.Devices.Bluetooth.BluetoothDevice.FromIdAsync(deviceId).Completed = async (asyncInfo, asyncStatus) =>
                 {
-                    if (asyncStatus == AsyncStatus.Completed)
+                    // A lookup that fails or finds no device ends the attempt as not connected.
+                    Windows.Devices.Bluetooth.BluetoothDevice device = asyncStatus == AsyncStatus.Completed ? asyncInfo.GetResults() : null;
+                    if (device != null)
                     {
-                        Windows.Devices.Bluetooth.BluetoothDevice device = asyncInfo.GetResults();
-
                         CurrentDevice = device;
                         CurrentDeviceName = CurrentDevice.Name;
                         RfcommDeviceServicesResult result2 = await CurrentDevice.GetRfcommServicesAsync(BluetoothCacheMode.Uncached);
@@ -211,13 +211,10 @@ namespace FenviRix
                             }catch(System.InvalidOperationException ex)
                             {
                                 Log.Error("SPP: Connect invalid operation exception: " + ex.Message + "(" + CurrentDeviceName + ")");
-                                DisconnectDevice();
                                 isConnecting = false;
                                 currentDeviceMac = "";
-                                if (whenDeviceIsConnected != null)
-                                {
-                                    whenDeviceIsConnected(false);
-                                }
+                                // DisconnectDevice tells the listeners that the link is down.
+                                DisconnectDevice();
                                 return;
                             }catch(Exception ex)
                             {
@@ -227,13 +224,10 @@ namespace FenviRix
                                 {
                                     Log.Error("SPP: No such service is known. The service cannot be found in the specified name space(" + CurrentDeviceName + ")");
                                 }
-                                DisconnectDevice();
                                 isConnecting = false;
                                 currentDeviceMac = "";
-                                if (whenDeviceIsConnected != null)
-                                {
-                                    whenDeviceIsConnected(false);
-                                }
+                                // DisconnectDevice tells the listeners that the link is down.
+                                DisconnectDevice();
                                 return;
                             }
                             isConnecting = false;
@@ -271,6 +265,16 @@ namespace FenviRix
                             {
                                 whenDeviceIsConnected(false);
                             }
+                        }
+                    }
+                    else
+                    {
+                        isConnecting = false;
+                        currentDeviceMac = "";
+                        Log.Error("SPP: No device found(" + deviceId + ")");
+                        if (whenDeviceIsConnected != null)
+                        {
+                            whenDeviceIsConnected(false);
                         }
                     }
                 };
@@ -367,9 +371,9 @@ namespace FenviRix
                     else if(ex.HResult == -2147023901)
                     {
                         Log.Error("SPP: The I/O operation has been aborted because of either a thread exit or an application request(" + CurrentDeviceName + ")");
-                        // After an aborted read, a new read is started, but the code below still
-                        // runs and can disconnect.
+                        // After an aborted read, a new read is started and this one ends.
                         ReceiveDataLoop();
+                        break;
                     }
                     Log.Error("SPP: ReceiveDataLoop error & Disconnect Device(" + CurrentDeviceName + ")");
                     // A null reader means DisconnectDevice already ran, so it is not called a

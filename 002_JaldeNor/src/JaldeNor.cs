@@ -621,9 +621,9 @@ namespace JaldeNor
 
                 byte[] readBuffer = new byte[nMaxSize];
 
-                // The byte count Read returns is ignored. The full buffer of nMaxSize bytes is
-                // passed on, and when BytesToRead is 0 an empty array is passed.
-                CurrentSerial.Read(readBuffer, 0, nMaxSize);
+                // Only the bytes Read returns are passed on, and when BytesToRead is 0 an empty
+                // array is passed.
+                Array.Resize(ref readBuffer, CurrentSerial.Read(readBuffer, 0, nMaxSize));
 
                 if (receivedUSBData != null)
                 {
