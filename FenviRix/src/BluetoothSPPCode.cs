@@ -195,12 +195,12 @@ namespace FenviRix
                     {
                         CurrentDevice = device;
                         CurrentDeviceName = CurrentDevice.Name;
-                        RfcommDeviceServicesResult result2 = await CurrentDevice.GetRfcommServicesAsync(BluetoothCacheMode.Uncached);
+                        RfcommDeviceServicesResult servicesResult = await CurrentDevice.GetRfcommServicesAsync(BluetoothCacheMode.Uncached);
 
                         // The serial channel is the second service, so a bridge needs at least two.
-                        if (result2.Services.Count > 1)
+                        if (servicesResult.Services.Count > 1)
                         {
-                            chatService = result2.Services[1];
+                            chatService = servicesResult.Services[1];
                             if(chatSocket == null)
                             {
                                 chatSocket = new StreamSocket();
@@ -259,7 +259,7 @@ namespace FenviRix
                             //The specified device does not contain the SPP service.
                             isConnecting = false;
                             currentDeviceMac = "";
-                            Log.Info("SPP: GetRfcommServicesAsync count = " + result2.Services.Count + "(" + CurrentDeviceName + ")");
+                            Log.Info("SPP: GetRfcommServicesAsync count = " + servicesResult.Services.Count + "(" + CurrentDeviceName + ")");
 
                             if (whenDeviceIsConnected != null)
                             {
@@ -312,15 +312,15 @@ namespace FenviRix
 
                     byte[] data = new byte[size];
 
-                    int ch_0 = 0;
+                    int zeroCount = 0;
 
                     chatReader.ReadBytes(data);
                     foreach (byte ch in data)
                     {
-                        if (ch == 0) ch_0 += 1;
+                        if (ch == 0) zeroCount += 1;
                     }
                     // A chunk of only zero bytes is skipped and not passed to the caller.
-                    if (ch_0 == data.Length)
+                    if (zeroCount == data.Length)
                     {
                         ReceiveDataLoop();
                         break;

@@ -481,7 +481,7 @@ namespace JaldeNor {
                 // "0" on this property and "1" in SaveEPCMask act as clear and save switches for
                 // the whole EPC mask set.
                 asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyEpcMask, "0");
-                asReaderProtocol.CleatEPCMask();
+                asReaderProtocol.ClearEPCMask();
                 // Clearing EPC masks also clears selection masks and resets the session settings,
                 // because ClearSelectionMask does both.
                 ClearSelectionMask();

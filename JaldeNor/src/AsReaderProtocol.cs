@@ -202,7 +202,7 @@ namespace JaldeNor.DalreNor
             }
         }
 
-        public void CleatEPCMask()
+        public void ClearEPCMask()
         {
             for (int i = EpcMaskCount() - 1; i >= 0; i--)
             {
@@ -305,35 +305,35 @@ namespace JaldeNor.DalreNor
                 return;
             }
 
-            AsReaderDelegate readers = readerDelegate;
+            AsReaderDelegate callbacks = readerDelegate;
             string[] fields = line.Substring(1).Split(new[] { ',' }, 3);
             switch (line[0])
             {
                 case 't':
-                    readers?.readTag?.Invoke(fields[0]);
+                    callbacks?.readTag?.Invoke(fields[0]);
                     break;
                 case 'b':
                     AsPacket.BarcodeType barcodeType = (AsPacket.BarcodeType)Convert.ToInt32(fields[0]);
                     byte[] barcode = FromHex(fields[2]);
-                    readers?.detectBarcode?.Invoke(barcodeType, fields[1], barcode);
-                    readers?.detectBarcodeUsedASCII?.Invoke(barcodeType, fields[1], Encoding.ASCII.GetString(barcode));
+                    callbacks?.detectBarcode?.Invoke(barcodeType, fields[1], barcode);
+                    callbacks?.detectBarcodeUsedASCII?.Invoke(barcodeType, fields[1], Encoding.ASCII.GetString(barcode));
                     break;
                 case 'a':
                     action = (AsPacket.CommandType)Convert.ToInt32(fields[0], 16);
-                    readers?.changedActionState?.Invoke(action, Convert.ToInt32(fields[1], 16));
+                    callbacks?.changedActionState?.Invoke(action, Convert.ToInt32(fields[1], 16));
                     break;
                 case 'w':
                     AsPacket.ResultCode code = Result(fields[0]);
-                    readers?.readMemory?.Invoke(new AsReadMemoryParam { code = code, msg = AsReader.GetEnumValue(code), tag = fields[1], words = FromHex(fields[2]) });
+                    callbacks?.readMemory?.Invoke(new AsReadMemoryParam { code = code, msg = AsReader.GetEnumValue(code), tag = fields[1], words = FromHex(fields[2]) });
                     break;
                 case 'e':
-                    readers?.updateDeviceState?.Invoke(Result(fields[0]));
+                    callbacks?.updateDeviceState?.Invoke(Result(fields[0]));
                     break;
                 case 'k':
                     bool pressed = fields[1] == "1";
-                    if (fields[0] == "T") readers?.onAsReaderTriggerKeyEvent?.Invoke(pressed);
-                    if (fields[0] == "L") readers?.onAsReaderLeftModeKeyEvent?.Invoke(pressed);
-                    if (fields[0] == "R") readers?.onAsReaderRightModeKeyEvent?.Invoke(pressed);
+                    if (fields[0] == "T") callbacks?.onAsReaderTriggerKeyEvent?.Invoke(pressed);
+                    if (fields[0] == "L") callbacks?.onAsReaderLeftModeKeyEvent?.Invoke(pressed);
+                    if (fields[0] == "R") callbacks?.onAsReaderRightModeKeyEvent?.Invoke(pressed);
                     break;
             }
         }

@@ -182,19 +182,19 @@ namespace JaldeNor
                 if (File.Exists(defineXmlName) == false)
                 {
 
-                    var bookshelf = new XElement("Settings");
+                    var settings = new XElement("Settings");
 
-                    // The outer XElement constructor copies the inner Setting element, so book
+                    // The outer XElement constructor copies the inner Setting element, so setting
                     // holds the same content.
-                    var book = new XElement(
+                    var setting = new XElement(
                         new XElement("Setting",
                             new XElement("key", "FIRST_LOAD"),
                             new XElement("values", "TRUE")
                             )
                     );
 
-                    bookshelf.Add(book);
-                    doc.Add(bookshelf);
+                    settings.Add(setting);
+                    doc.Add(settings);
                     doc.Save(defineXmlName);
                 }
             }
@@ -286,14 +286,14 @@ namespace JaldeNor
             try
             {
                 XElement doc = XElement.Load(defineXmlName);
-                XElement book = new XElement(
+                XElement setting = new XElement(
                     new XElement("Setting",
                         new XElement("key", key),
                         new XElement("values", value)
                         )
                 );
                 // Adds the new Setting at the end of the root, after all existing settings.
-                doc.Add(book);
+                doc.Add(setting);
                 doc.Save(defineXmlName);
             }
             catch (Exception ex)
@@ -425,7 +425,7 @@ namespace JaldeNor
 
         private readonly int CurrentBaud = 115200;
         private readonly int CurrentDataBits = 8;
-        private readonly StopBits CurrentStopBitsStopBits = StopBits.One;
+        private readonly StopBits CurrentStopBits = StopBits.One;
         private readonly Parity CurrentParity = Parity.None;
         private string CurrentPort = "COM1";
         private SerialPort CurrentSerial = null;
@@ -490,19 +490,19 @@ namespace JaldeNor
                     CurrentSerial = new SerialPort();
                 }
 
-                bool check = false;
+                bool portFound = false;
 
                 // The name must match one of the current system port names exactly, including
                 // case. An unplugged reader therefore fails here instead of inside Open.
-                foreach (string i in SerialPort.GetPortNames())
+                foreach (string name in SerialPort.GetPortNames())
                 {
-                    if (portName == i)
+                    if (portName == name)
                     {
-                        check = true;
+                        portFound = true;
                     }
                 }
 
-                if (!check)
+                if (!portFound)
                 {
                     return 0;
                 }
@@ -512,7 +512,7 @@ namespace JaldeNor
                 CurrentSerial.PortName = CurrentPort;
                 CurrentSerial.BaudRate = CurrentBaud;
                 CurrentSerial.DataBits = CurrentDataBits;
-                CurrentSerial.StopBits = CurrentStopBitsStopBits;
+                CurrentSerial.StopBits = CurrentStopBits;
                 CurrentSerial.Parity = CurrentParity;
                 // ReadTimeout of -1 is an infinite timeout. Read in DataReceivedEvent asks only
                 // for BytesToRead, so it does not block.
