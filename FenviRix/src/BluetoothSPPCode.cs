@@ -330,7 +330,7 @@ namespace FenviRix
                     {
                         // Chunks starting with 'A' are treated as AT-style notices and never
                         // passed to whenReceiveData; only the exact reboot line is acted on.
-                        if (data[0] == 65)
+                        if (data[0] == 'A')
                         {
                             var result = BitConverter.ToString(data);
                             Console.WriteLine(">>>>>>>>>>>>" + result);
@@ -416,7 +416,7 @@ namespace FenviRix
 
             // The 200 ms wait blocks the calling thread before listeners are told about the
             // disconnect.
-            System.Threading.Thread.Sleep(200);
+            Thread.Sleep(200);
             if (whenDeviceIsConnected != null)
             {
                 whenDeviceIsConnected(false);

@@ -221,8 +221,7 @@ namespace JaldeNor {
         /// <param name="buzzerState">蜂鳴器的動作, 等於BuzzerState.Buzzer_Off, 表示關閉, 等於BuzzerState.BuzzerL1, 表示是低音, 等於BuzzerState.BuzzerL2, 表示是中音, 等於BuzzerState.BuzzerL3, 表示是高音</param>
         public void SetBuzzerState(AsPacket.BuzzerState buzzerState) {
             try {
-                string tempBuzzerState = Convert.ToString((int)buzzerState);
-                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyBuzzer, tempBuzzerState);
+                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyBuzzer, Convert.ToString((int)buzzerState));
             } catch (Exception ex) {
                 Console.WriteLine("Error: SetBuzzerState() - " + ex);
                 asReaderProtocol.UpdateDeviceErrorState(AsPacket.ResultCode.ResultExceptionHandling);
@@ -251,8 +250,7 @@ namespace JaldeNor {
         /// <param name="vibratorState">表示震動的狀態, 等於VibratorState.Vibrator_Off, 表示關閉, 等於VibratorState.Vibrator_On, 表示啟動</param>
         public void SetVibratorState(AsPacket.VibratorState vibratorState) {
             try {
-                string tempVibratorState = Convert.ToString((int)vibratorState);
-                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyVibrator, tempVibratorState);
+                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyVibrator, Convert.ToString((int)vibratorState));
             } catch (Exception ex) {
                 Console.WriteLine("Error: SetVibratorState() - " + ex);
                 asReaderProtocol.UpdateDeviceErrorState(AsPacket.ResultCode.ResultExceptionHandling);
@@ -293,8 +291,7 @@ namespace JaldeNor {
         /// <param name="isContinuous">是否使用連續模式</param>
         public void SetContinuousMoude(bool isContinuous) {
             try {
-                string strIsContinuous = isContinuous ? "1" : "0";
-                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyContinuousMode, strIsContinuous);
+                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyContinuousMode, isContinuous ? "1" : "0");
             } catch (Exception ex) {
                 Console.WriteLine("Error: SetContinuousMoude() - " + ex);
                 asReaderProtocol.UpdateDeviceErrorState(AsPacket.ResultCode.ResultExceptionHandling);
@@ -355,8 +352,7 @@ namespace JaldeNor {
         /// <param name="session">要設置的盤點session</param>
         public void SetInventorySession(AsPacket.SessionType session) {
             try {
-                string tempSession = Convert.ToString((int)session);
-                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyInventorySession, tempSession);
+                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyInventorySession, Convert.ToString((int)session));
             } catch (Exception ex) {
                 Console.WriteLine("Error: SetInventorySession() - " + ex);
                 asReaderProtocol.UpdateDeviceErrorState(AsPacket.ResultCode.ResultExceptionHandling);
@@ -383,8 +379,7 @@ namespace JaldeNor {
         /// <param name="sessionFlag"></param>
         public void SetSessionFlag(AsPacket.SessionFlag sessionFlag) {
             try {
-                string tempSessionFlag = Convert.ToString((int)sessionFlag);
-                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertySessionFlag, tempSessionFlag);
+                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertySessionFlag, Convert.ToString((int)sessionFlag));
             } catch (Exception ex) {
                 Console.WriteLine("Error: GetSessionFlag() - " + ex);
                 asReaderProtocol.UpdateDeviceErrorState(AsPacket.ResultCode.ResultExceptionHandling);
@@ -425,8 +420,7 @@ namespace JaldeNor {
         /// <param name="maskType"></param>
         public void SetMaskType(AsPacket.MaskType maskType) {
             try {
-                string tempMaskType = Convert.ToString((int)maskType);
-                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyMaskType, tempMaskType);
+                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyMaskType, Convert.ToString((int)maskType));
                 // clear stale mask data when no mask is used
                 if (maskType == AsPacket.MaskType.MaskType_NO_MASK) {
                     ClearEPCMask();
@@ -569,14 +563,14 @@ namespace JaldeNor {
                 // 16 is stored as 0. GetEPCMask adds the 16 back, so an offset of 48 goes out as
                 // "32" and reads back as 48. An offset of 10 goes out as "0" and reads back as 16,
                 // so offsets at or below 16 do not round-trip.
-                string temp = (asSelectMaskEPCParam.Offset > 16) ? Convert.ToString(asSelectMaskEPCParam.Offset - 16) : "0";
+                string maskData = (asSelectMaskEPCParam.Offset > 16) ? Convert.ToString(asSelectMaskEPCParam.Offset - 16) : "0";
                 // The property value is the comma-joined text "offset,length,mask", for example
                 // "32,96,E200". The mask itself must not contain a comma, or GetEPCMask will split
                 // it into more than three fields and return null.
-                temp = temp + "," + Convert.ToString(asSelectMaskEPCParam.Length);
-                temp = temp + "," + asSelectMaskEPCParam.Mask;
+                maskData = maskData + "," + Convert.ToString(asSelectMaskEPCParam.Length);
+                maskData = maskData + "," + asSelectMaskEPCParam.Mask;
 
-                return asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyEpcMaskData, temp);
+                return asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyEpcMaskData, maskData);
             } catch (Exception ex) {
                 Console.WriteLine("Error: AddEPCMask() - " + ex);
                 asReaderProtocol.UpdateDeviceErrorState(AsPacket.ResultCode.ResultExceptionHandling);
@@ -606,11 +600,9 @@ namespace JaldeNor {
 
                 // This adds back the 16 that AddEPCMask took off, so callers always see offsets on
                 // the same scale as the ones they passed in.
-                AsSelectMaskEPCParam asSelectMaskEpcParam = new AsSelectMaskEPCParam {
+                return new AsSelectMaskEPCParam {
                     Offset = Convert.ToInt32(results[0]) + 16, Length = Convert.ToInt32(results[1]), Mask = results[2]
                 };
-
-                return asSelectMaskEpcParam;
             } catch (Exception ex) {
                 Console.WriteLine("Error: GetEPCMask() - " + ex);
                 asReaderProtocol.UpdateDeviceErrorState(AsPacket.ResultCode.ResultExceptionHandling);
@@ -790,8 +782,8 @@ namespace JaldeNor {
 
                 // The value sent is "index,mask,length", for example "2,ABCD,16". This is the
                 // three-field form that GetSelectionMask parses.
-                string tempMask = Convert.ToString(index) + "," + mask + "," + Convert.ToString(length);
-                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyMask, tempMask);
+                string maskData = Convert.ToString(index) + "," + mask + "," + Convert.ToString(length);
+                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyMask, maskData);
 
                 //Used
                 SetMaskUsed(index, param.Used);
@@ -843,9 +835,7 @@ namespace JaldeNor {
         /// <param name="used"></param>
         public void SetMaskUsed(int index, bool used) {
             try {
-                string strUsed = used ? "1" : "0";
-                string temp = Convert.ToString(index) + "," + strUsed;
-                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyMaskUsed, temp);
+                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyMaskUsed, Convert.ToString(index) + "," + (used ? "1" : "0"));
             } catch (Exception ex) {
                 Console.WriteLine("Error: SetMaskUsed() - " + ex);
                 asReaderProtocol.UpdateDeviceErrorState(AsPacket.ResultCode.ResultExceptionHandling);
@@ -858,8 +848,7 @@ namespace JaldeNor {
         /// <param name="selectFlag"></param>
         public void SetUseSelectionMask(AsPacket.SelectFlag selectFlag) {
             try {
-                string strSelectFlag = Convert.ToString((int)selectFlag);
-                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyUseSelectionMask, strSelectFlag);
+                asReaderProtocol.SetProperty(AsPacket.PropertyType.PropertyUseSelectionMask, Convert.ToString((int)selectFlag));
             } catch (Exception ex) {
                 Console.WriteLine("Error: SetUseSelectionMask() - " + ex);
                 asReaderProtocol.UpdateDeviceErrorState(AsPacket.ResultCode.ResultExceptionHandling);

@@ -167,11 +167,10 @@ namespace JaldeNor
 				// Blocks the calling thread for one second before the bridge is queried with
 				// ">dS".
 				System.Threading.Thread.Sleep(1000);
-				byte[] array = new byte[]
+				SendData(new byte[]
 				{
 					(byte)'>',(byte)'d', (byte)'S', (byte)'\r', (byte)'\n'
-				};
-				SendData(array);
+				});
 			}
 		}
 
@@ -183,7 +182,7 @@ namespace JaldeNor
 		{
 			System.Console.WriteLine(BitConverter.ToString(data).Replace("-"," "));
 
-			string readerDataString = System.Text.Encoding.ASCII.GetString(data) as string;
+			string readerDataString = System.Text.Encoding.ASCII.GetString(data);
 			// The match is case-sensitive, so ">ds" and ">dS" are listed as separate prefixes.
 			// Only the start of each chunk is checked, so a prefix that arrives split across two
 			// chunks is not filtered.
@@ -222,7 +221,7 @@ namespace JaldeNor
 		{
 			if (whenReceivedDalreNorBattery != null)
 			{
-				whenReceivedDalreNorBattery((int)battery);
+				whenReceivedDalreNorBattery(battery);
 			}
 		}
 

@@ -84,7 +84,7 @@ namespace JaldeNor
                         isWaitSuccess = false;
                         break;
                     }
-                    System.Threading.Thread.Sleep(10);
+                    Thread.Sleep(10);
                 }
                 return isWaitSuccess;
             }
@@ -514,9 +514,9 @@ namespace JaldeNor
                 CurrentSerial.DataBits = CurrentDataBits;
                 CurrentSerial.StopBits = CurrentStopBits;
                 CurrentSerial.Parity = CurrentParity;
-                // ReadTimeout of -1 is an infinite timeout. Read in DataReceivedEvent asks only
-                // for BytesToRead, so it does not block.
-                CurrentSerial.ReadTimeout = -1; // -1인 경우 TimeOut무시하고 DataReceived return 함
+                // The read timeout is infinite. Read in DataReceivedEvent asks only for
+                // BytesToRead, so it does not block.
+                CurrentSerial.ReadTimeout = SerialPort.InfiniteTimeout; // -1인 경우 TimeOut무시하고 DataReceived return 함
 
                 CurrentSerial.Handshake = Handshake.None;
                 CurrentSerial.DiscardNull = false;
